@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using H.NotifyIcon;
+using Serilog;
 
 namespace Pririvel.App;
 

@@ -25,35 +25,12 @@ public partial class MainWindow : Window
 
     private void OnImpressumClick(object sender, RoutedEventArgs e)
     {
-        new LegalWindow("Impressum (сведения о владельце)",
-            "Impressum\r\n\r\nAngaben gemäß § 5 DDG\r\n\r\nBeispielfirma\r\nInh. Max Mustermann\r\nMusterstraße 1\r\n12345 Musterstadt\r\nDeutschland\r\n\r\nKontakt\r\nE-Mail: support@beispielfirma.example",
-            this).ShowDialog();
+        new LegalWindow("Impressum (сведения о владельце)", LegalTexts.Impressum, this).ShowDialog();
     }
 
     private void OnDatenschutzClick(object sender, RoutedEventArgs e)
     {
-        new LegalWindow("Datenschutz (конфиденциальность)",
-            "Datenschutzerklärung – Pririvel\r\nStand: 07.11.2026\r\n\r\n" +
-            "1. Verantwortlicher\r\nBeispielfirma, Inh. Max Mustermann, Musterstraße 1, 12345 Musterstadt, Deutschland. E-Mail: support@beispielfirma.example (siehe Impressum).\r\n\r\n" +
-            "2. Übertragung des Tons\r\nPririvel überträgt den Ton des Smartphone-Mikrofons direkt an Ihren Computer – im lokalen WLAN oder über ein USB-Kabel. Der Ton wird weder an uns noch an Dritte gesendet und von Pririvel nicht gespeichert.\r\n\r\n" +
-            "3. Prüfung auf Updates\r\nBeim Start der App und beim Klick auf „Проверить обновления“ fragt die App unseren Update-Server ab. Dabei werden übermittelt: Ihre IP-Adresse (technisch notwendig), die Plattform (Android oder Windows) und die Versionsnummer der App. Bei einem Update wird die Installationsdatei von diesem Server geladen.\r\n" +
-            "Zweck: Bereitstellung von Updates. Rechtsgrundlage: Art. 6 Abs. 1 lit. f DSGVO (berechtigtes Interesse an der Bereitstellung aktueller, funktionsfähiger Versionen).\r\n" +
-            "Speicherdauer: Unser Update-Server legt keine Protokolle dieser Anfragen an; die IP-Adresse wird nur für die Dauer der Verbindung verarbeitet.\r\n" +
-            "Die Verbindung zum Update-Server ist derzeit nicht verschlüsselt (HTTP).\r\n\r\n" +
-            "4. Hosting\r\nDer Update-Server wird bei der Hetzner Online GmbH, Industriestr. 25, 91710 Gunzenhausen, Deutschland, betrieben. Standort des Servers: Nürnberg, Deutschland.\r\n\r\n" +
-            "5. Auf Ihrem Gerät gespeicherte Daten\r\nIhre Einstellungen (Qualität, Verstärkung, Filter, automatische Updates) und das Datum der letzten Update-Prüfung werden nur auf Ihrem Gerät gespeichert. Das Windows-Programm schreibt technische Protokolldateien in seinen Programmordner (Unterordner „logs“). Diese Daten verlassen Ihr Gerät nicht.\r\n\r\n" +
-            "6. Berechtigungen (Android)\r\nMikrofon – für die Aufnahme des Tons. Benachrichtigungen und Vordergrunddienst – damit die Übertragung bei ausgeschaltetem Bildschirm weiterläuft. WLAN- und Netzwerkstatus – zum Verbinden mit Ihrem Computer im lokalen Netz. Installation von Apps – nur zum Installieren heruntergeladener Updates. Bluetooth – in der aktuellen Version nicht verwendet.\r\n\r\n" +
-            "7. Keine Cookies, keine Analyse, keine Werbung\r\nPririvel verwendet keine Cookies, keine Analyse- oder Tracking-Dienste, keine Werbung und kein Benutzerkonto.\r\n\r\n" +
-            "8. Kinder\r\nDie App richtet sich nicht speziell an Kinder unter 16 Jahren. Abgesehen von der technisch notwendigen IP-Adresse bei der Update-Prüfung werden keine personenbezogenen Daten erhoben.\r\n\r\n" +
-            "9. Ihre Rechte\r\nSie haben das Recht auf Auskunft (Art. 15 DSGVO), Berichtigung (Art. 16), Löschung (Art. 17), Einschränkung der Verarbeitung (Art. 18), Datenübertragbarkeit (Art. 20) und Widerspruch (Art. 21). Sie können sich bei einer Datenschutz-Aufsichtsbehörde beschweren (Art. 77 DSGVO), z. B. beim Hessischen Beauftragten für Datenschutz und Informationsfreiheit. Kontakt: support@beispielfirma.example.\r\n\r\n" +
-            "────────────\r\n\r\n" +
-            "Политика конфиденциальности (перевод; действует немецкий текст выше)\r\n\r\n" +
-            "• Звук идёт с телефона прямо на ваш компьютер — по домашнему Wi-Fi или по USB-кабелю. Нам и третьим лицам он не отправляется и не сохраняется.\r\n" +
-            "• При запуске и по кнопке «Проверить обновления» приложение обращается к нашему серверу обновлений в Германии (Hetzner, Нюрнберг). Сервер получает ваш IP-адрес, вид устройства (Android или Windows) и номер версии. Журналы этих запросов наш сервер не ведёт. Соединение пока не шифруется.\r\n" +
-            "• Настройки и дата последней проверки хранятся только на вашем устройстве. Программа для Windows пишет технические журналы в свою папку (logs). Это не покидает ваше устройство.\r\n" +
-            "• Нет cookies, аналитики, рекламы и учётных записей.\r\n" +
-            "• Ваши права: узнать, исправить, удалить данные, ограничить обработку, перенести их, возразить, пожаловаться в надзорный орган. Связь: support@beispielfirma.example.",
-            this).ShowDialog();
+        new LegalWindow("Datenschutz (конфиденциальность)", LegalTexts.Datenschutz, this).ShowDialog();
     }
 
     private void OnLinkNavigate(object sender, RequestNavigateEventArgs e)
@@ -95,6 +72,8 @@ public partial class MainWindow : Window
         // The context menu's "Открыть" item and a double-click both restore the window.
         _trayIcon.ContextMenu = contextMenu;
         _trayIcon.TrayMouseDoubleClick += (_, _) => ShowWindow();
+        // Созданная в коде иконка появляется в трее только после ForceCreate.
+        _trayIcon.ForceCreate(enablesEfficiencyMode: false);
     }
 
     private void ShowWindow()

@@ -89,12 +89,12 @@ public partial class MainViewModel : ObservableObject
                 Log.Information("VB-Cable успешно установлен");
                 SetReady();
                 break;
-            case InstallResult.NotFound:
+            case InstallResult.InstallerNotFound:
                 ErrorMessage = "Установщик аудио драйвера не найден. Положите папку vbcable в tools/.";
                 Log.Error("VB-Cable installer not found");
                 StatusText = "Драйвер не найден";
                 break;
-            case InstallResult.Cancelled:
+            case InstallResult.UserCancelled:
                 ErrorMessage = "Установка драйвера отменена. Pririvel не работает без VB-Cable.";
                 Log.Warning("VB-Cable install cancelled by user");
                 StatusText = "Нужен драйвер";
@@ -213,7 +213,7 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        // Connecting and Reconnecting count as active too, so the same button acts as Cancel in
+        // Searching and Reconnecting count as active too, so the same button acts as Cancel in
         // those states.
         if (_connectionManager.State != ConnectionState.Disconnected)
         {
@@ -245,7 +245,7 @@ public partial class MainViewModel : ObservableObject
                     ButtonText = "Подключить";
                     ConnectionInfo = "Выберите режим и нажмите Подключить";
                     break;
-                case ConnectionState.Connecting:
+                case ConnectionState.Searching:
                     StatusText = "Поиск...";
                     StatusColor = Brushes.Orange;
                     ButtonText = "Отмена";

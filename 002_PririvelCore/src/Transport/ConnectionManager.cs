@@ -66,6 +66,7 @@ public class ConnectionManager : IDisposable
         {
             TransportMode.WiFi => new WifiTcpTransport(8125),
             TransportMode.Usb => new TcpTransport(),
+            TransportMode.Bluetooth => new BluetoothTransport(),
             _ => throw new ArgumentException($"Unknown mode: {mode}"),
         };
 
@@ -101,9 +102,9 @@ public class ConnectionManager : IDisposable
         _transport.Connected += () => { Log("CONNECTED!"); SetState(ConnectionState.Connected); };
         _transport.Disconnected += () => { Log("DISCONNECTED"); SetState(ConnectionState.Disconnected); StopPlayback(); };
         _transport.PacketReceived += OnPacketReceived;
-        if (_transport is UdpTransport udp)
+        if (_transport is WifiTcpTransport wifi)
         {
-            udp.ErrorOccurred += msg => { Log("Transport error: " + msg); Error?.Invoke(msg); };
+            wifi.ErrorOccurred += msg => { Log("Transport error: " + msg); Error?.Invoke(msg); };
         }
         _ = Task.Run(() => _transport.StartAsync(_cts.Token));
     }

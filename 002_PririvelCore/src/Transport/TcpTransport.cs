@@ -37,32 +37,7 @@ public class TcpTransport : IPacketTransport
                 _connected = true;
                 Connected?.Invoke();
 
-                var stream = _tcpClient.GetStream();
-                var lenBuf = new byte[4];
-
-                while (!_cts.Token.IsCancellationRequested)
-                {
-                    int read = 0;
-                    while (read < 4)
-                    {
-                        int n = await stream.ReadAsync(lenBuf, read, 4 - read, _cts.Token);
-                        if (n == 0) throw new IOException("Connection closed");
-                        read += n;
-                    }
-                    int packetLen = BitConverter.ToInt32(lenBuf, 0);
-                    if (packetLen > 0 && packetLen <= 65536)
-                    {
-                        var packetBuf = new byte[packetLen];
-                        read = 0;
-                        while (read < packetLen)
-                        {
-                            int n = await stream.ReadAsync(packetBuf, read, packetLen - read, _cts.Token);
-                            if (n == 0) throw new IOException("Connection closed");
-                            read += n;
-                        }
-                        PacketReceived?.Invoke(packetBuf);
-                    }
-                }
+                await ReadPacketsAsync(_tcpClient.GetStream(), packet => PacketReceived?.Invoke(packet), _cts.Token);
             }
             catch (OperationCanceledException) { }
             catch (IOException) { }
@@ -73,6 +48,38 @@ public class TcpTransport : IPacketTransport
                 Disconnected?.Invoke();
             }
         }, _cts.Token);
+    }
+
+    /// <summary>
+    /// Читает пакеты из потока: [длина(4)][пакет], пока поток не закроется или не будет отмены.
+    /// </summary>
+    internal static async Task ReadPacketsAsync(Stream stream, Action<byte[]> onPacket, CancellationToken ct)
+    {
+        var lenBuf = new byte[4];
+
+        while (!ct.IsCancellationRequested)
+        {
+            int read = 0;
+            while (read < 4)
+            {
+                int n = await stream.ReadAsync(lenBuf, read, 4 - read, ct);
+                if (n == 0) throw new IOException("Connection closed");
+                read += n;
+            }
+            int packetLen = BitConverter.ToInt32(lenBuf, 0);
+            if (packetLen > 0 && packetLen <= 65536)
+            {
+                var packetBuf = new byte[packetLen];
+                read = 0;
+                while (read < packetLen)
+                {
+                    int n = await stream.ReadAsync(packetBuf, read, packetLen - read, ct);
+                    if (n == 0) throw new IOException("Connection closed");
+                    read += n;
+                }
+                onPacket(packetBuf);
+            }
+        }
     }
 
     public void Stop()

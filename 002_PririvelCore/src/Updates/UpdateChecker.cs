@@ -12,7 +12,9 @@ namespace Pririvel.Core.Updates;
 /// </summary>
 public static class UpdateChecker
 {
-    private const string UpdateServerUrl = "http://203.0.113.10:9401";
+    /// <summary>PRIRIVEL_UPDATE_SERVER, если задана, заменяет адрес сервера по умолчанию.</summary>
+    private static string UpdateServerUrl =>
+        Environment.GetEnvironmentVariable("PRIRIVEL_UPDATE_SERVER") ?? "http://203.0.113.10:9401";
     private const int CurrentVersionCode = 9;
     public const string VersionName = "1.8.0";
     private static readonly string DataFile = Path.Combine(
@@ -172,7 +174,7 @@ del "%~f0"
 
             return new UpdateResult
             {
-                Status = UpdateStatus.UpToDate,
+                Status = UpdateStatus.Updated,
                 Message = "Обновление установлено. Перезапуск..."
             };
         }

@@ -8,5 +8,7 @@ public enum UpdateStatus
     UpToDate,
     UpdateAvailable,
     NoConnection,
-    Error
+    Error,
+    Updated,
+    Skipped
 }
