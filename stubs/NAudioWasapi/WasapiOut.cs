@@ -22,7 +22,6 @@ public class WasapiOut : IDisposable
 
     public void Play()
     {
-        if (_playing || _source == null) return;
         _playing = true;
         _thread = new Thread(PlayLoop) { IsBackground = true };
         _thread.Start();

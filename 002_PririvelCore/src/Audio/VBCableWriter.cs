@@ -16,10 +16,7 @@ public class VBCableWriter : IDisposable
     public VBCableWriter(int sampleRate, int channels)
     {
         _device = VBCableInstaller.FindCableDevice() ?? throw new VBCableNotFoundException();
-        _buffer = new BufferedWaveProvider(new WaveFormat(sampleRate, 16, channels))
-        {
-            DiscardOnBufferOverflow = true
-        };
+        _buffer = new BufferedWaveProvider(new WaveFormat(sampleRate, 16, channels));
     }
 
     public void Start()
