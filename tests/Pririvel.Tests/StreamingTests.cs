@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using Pririvel.Core.Audio;
 using Pririvel.Core.Transport;
 
@@ -34,15 +35,22 @@ public class StreamingTests : IDisposable
     {
         await _manager.StartAsync(TransportMode.WiFi);
 
-        using var phone = new TcpClient();
-        for (int tries = 0; !phone.Connected; tries++)
-        {
-            try { await phone.ConnectAsync(IPAddress.Loopback, 8125); }
-            catch (SocketException) when (tries < 50) { await Task.Delay(100); }
-        }
+        using var phone = await ConnectPhoneAsync();
         await Phone.SendToneAsync(phone.GetStream());
 
         AssertStreamedAndEnded();
+    }
+
+    [Fact]
+    public async Task WiFi_PhoneDropsWithoutBye_PlaybackEndsWithTheConnection()
+    {
+        await _manager.StartAsync(TransportMode.WiFi);
+        var playback = PlaybackThread();
+
+        (await ConnectPhoneAsync()).Dispose();
+
+        Assert.True(playback.Join(TimeSpan.FromSeconds(5)), "playback outlived the connection");
+        Assert.Equal(ConnectionState.Disconnected, _manager.State);
     }
 
     [Fact]
@@ -73,6 +81,20 @@ public class StreamingTests : IDisposable
         Assert.Equal(ConnectionState.Disconnected, _manager.State);
         Assert.Empty(_states);
     }
+
+    static async Task<TcpClient> ConnectPhoneAsync()
+    {
+        var phone = new TcpClient();
+        for (int tries = 0; !phone.Connected; tries++)
+        {
+            try { await phone.ConnectAsync(IPAddress.Loopback, 8125); }
+            catch (SocketException) when (tries < 50) { await Task.Delay(100); }
+        }
+        return phone;
+    }
+
+    Thread PlaybackThread() => (Thread)typeof(ConnectionManager)
+        .GetField("_playbackThread", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_manager)!;
 
     void AssertStreamedAndEnded()
     {

@@ -28,8 +28,13 @@ public class BluetoothTransport : IPacketTransport
                 _btClient = new BluetoothClient();
                 var devices = _btClient.DiscoverDevices();
                 BluetoothDeviceInfo? device = null;
-                foreach (var d in devices) { device = d; break; }
-                if (device == null) { Disconnected?.Invoke(); return; }
+                // Телефон — устройство, которое предлагает наш сервис, а не первое найденное
+                foreach (var d in devices)
+                {
+                    if ((await d.GetRfcommServicesAsync(false)).Contains(ServiceUuid)) { device = d; break; }
+                }
+                // Disconnected вызовет finally
+                if (device == null) return;
 
                 _btClient.Connect(new BluetoothEndPoint(device.DeviceAddress, ServiceUuid));
                 _connected = true;

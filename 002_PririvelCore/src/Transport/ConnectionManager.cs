@@ -37,6 +37,8 @@ public class ConnectionManager : IDisposable
 
     public async Task StartAsync(TransportMode mode)
     {
+        _transport?.Dispose();
+        _cts?.Dispose();
         _cts = new CancellationTokenSource();
         _packetsReceived = 0;
         _audioFramesPlayed = 0;
@@ -50,7 +52,8 @@ public class ConnectionManager : IDisposable
                 if (adbPath != null)
                 {
                     var psi = new ProcessStartInfo { FileName = adbPath, Arguments = "forward tcp:8126 tcp:8126", UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
-                    Process.Start(psi)?.WaitForExit(5000);
+                    using var adb = Process.Start(psi);
+                    adb?.WaitForExit(5000);
                     Log("ADB forward OK");
                 }
                 else
@@ -143,11 +146,13 @@ public class ConnectionManager : IDisposable
     private void StartPlayback()
     {
         Log("StartPlayback - creating thread");
+        // Поток живёт по токену своего подключения, а не по полю, которое меняет следующий StartAsync
+        var token = _cts!.Token;
         _playbackThread = new Thread(() =>
         {
             int levelCounter = 0;
             double peakLevel = 0;
-            while (!_cts!.Token.IsCancellationRequested)
+            while (!token.IsCancellationRequested)
             {
                 try
                 {
@@ -194,6 +199,9 @@ public class ConnectionManager : IDisposable
 
     private void StopPlayback()
     {
+        // Останавливаем поток и ждём его, чтобы декодер не освобождался под ним
+        if (_cts is { IsCancellationRequested: false }) _cts.Cancel();
+        _playbackThread?.Join();
         _playbackThread = null;
     }
 
@@ -241,7 +249,7 @@ public class ConnectionManager : IDisposable
                 if (c == "adb.exe")
                 {
                     var psi = new ProcessStartInfo { FileName = "where", Arguments = "adb.exe", UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
-                    var p = Process.Start(psi);
+                    using var p = Process.Start(psi);
                     var path = p?.StandardOutput.ReadToEnd()?.Trim();
                     p?.WaitForExit(3000);
                     if (!string.IsNullOrEmpty(path) && File.Exists(path.Split('\n')[0].Trim()))
